@@ -32,7 +32,7 @@ public partial class App : Application
         // The tables must exist before the first page loads.
         DatabaseService.Initialize();
 
-        // Created here, on the UI thread, so AllNotes takes this thread's dispatcher.
+        // Created here, on the UI thread, so AllNotes takes this thread's context.
         NotesModel = new AllNotes();
         AppLauncherModel = new AllAppLauncher();
         QuickAccessModel = new AllQuickAccess();

@@ -1,7 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Threading;
 using MelnoRa.Services;
-using Microsoft.UI.Dispatching;
 
 namespace MelnoRa.Models;
 
@@ -11,9 +12,11 @@ namespace MelnoRa.Models;
 public class AllNotes
 {
     /// <summary>
-    /// The thread that made the model (the UI thread in the app); Notes is only changed there.
+    /// The context of the thread that made the model (the UI thread in the app); Notes is only
+    /// changed there.
     /// </summary>
-    private readonly DispatcherQueue? dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+    private readonly SynchronizationContext? uiContext = SynchronizationContext.Current;
+    private readonly int uiThreadId = Environment.CurrentManagedThreadId;
 
     public ObservableCollection<Note> Notes { get; } = new();
 
@@ -29,9 +32,9 @@ public class AllNotes
             note.LoadAttachments();
         }
 
-        if (dispatcherQueue != null && !dispatcherQueue.HasThreadAccess)
+        if (uiContext != null && Environment.CurrentManagedThreadId != uiThreadId)
         {
-            dispatcherQueue.TryEnqueue(() => ReplaceNotes(notes));
+            uiContext.Post(_ => ReplaceNotes(notes), null);
         }
         else
         {
