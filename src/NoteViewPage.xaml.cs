@@ -323,6 +323,14 @@ public sealed partial class NoteViewPage : Page, INotifyPropertyChanged
         }
     }
 
+    private async void ImageBorder_RightTapped(object sender, RightTappedRoutedEventArgs e)
+    {
+        if (sender is Border border && border.Tag is NoteAttachment attachment)
+        {
+            await CopyImageToClipboard(attachment);
+        }
+    }
+
     private void OpenImageViewer(NoteAttachment attachment)
     {
         try
