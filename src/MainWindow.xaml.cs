@@ -13,13 +13,17 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        // Selecting the first item navigates the frame to the notes page.
         NavView.SelectedItem = NotesItem;
+        ContentFrame.Navigate(typeof(AllNotesPage));
     }
 
-    private void NavView_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
+    /// <summary>
+    /// Invoked also for the selected item, so it leads back to a section's first page from its
+    /// editor or read view.
+    /// </summary>
+    private void NavView_ItemInvoked(NavigationView sender, NavigationViewItemInvokedEventArgs args)
     {
-        Type? pageType = (args.SelectedItem as NavigationViewItem)?.Tag switch
+        Type? pageType = args.InvokedItemContainer?.Tag switch
         {
             "Notes" => typeof(AllNotesPage),
             "AppLauncher" => typeof(AppLauncherPage),
