@@ -19,41 +19,17 @@ public static class IconExtractionService
     /// <summary>
     /// 程序图标，缓存为 app_{id}.png；失败时返回 null。
     /// </summary>
-    public static async Task<string?> ExtractAndCacheIconAsync(string appPath, long id)
+    public static Task<string?> ExtractAndCacheIconAsync(string appPath, long id)
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            return null;
-        }
-
-        try
-        {
-            return await SaveThumbnailAsync(await StorageFile.GetFileFromPathAsync(appPath), $"app_{id}.png");
-        }
-        catch (Exception)
-        {
-            return null;
-        }
+        return ExtractAndCacheAsync(async () => await StorageFile.GetFileFromPathAsync(appPath), $"app_{id}.png");
     }
 
     /// <summary>
     /// 文件夹图标，缓存为 folder_{id}.png；失败时返回 null。
     /// </summary>
-    public static async Task<string?> ExtractAndCacheFolderIconAsync(string folderPath, long id)
+    public static Task<string?> ExtractAndCacheFolderIconAsync(string folderPath, long id)
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            return null;
-        }
-
-        try
-        {
-            return await SaveThumbnailAsync(await StorageFolder.GetFolderFromPathAsync(folderPath), $"folder_{id}.png");
-        }
-        catch (Exception)
-        {
-            return null;
-        }
+        return ExtractAndCacheAsync(async () => await StorageFolder.GetFolderFromPathAsync(folderPath), $"folder_{id}.png");
     }
 
     /// <summary>
@@ -63,6 +39,23 @@ public static class IconExtractionService
     {
         var name = Path.GetFileNameWithoutExtension(path);
         return name.Length > 0 && name.All(char.IsAsciiDigit);
+    }
+
+    private static async Task<string?> ExtractAndCacheAsync(Func<Task<IStorageItemProperties>> getItem, string fileName)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return null;
+        }
+
+        try
+        {
+            return await SaveThumbnailAsync(await getItem(), fileName);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
     }
 
     private static async Task<string> SaveThumbnailAsync(IStorageItemProperties item, string fileName)
