@@ -262,12 +262,21 @@ namespace MelnoRa.Views
             var sortOrderUpdates = notesModel.Notes
                 .Select((note, index) => (note.Id, index))
                 .ToList();
+            // The next search reads the new order, not the notes as they were at the first search.
+            _allNotesCache = null;
             
             // 在后台线程更新数据库
             Task.Run(() =>
             {
                 try
                 {
+                    // A search shows only some notes: they take the places they held among all
+                    // notes, so the hidden notes keep theirs.
+                    var shownIds = new Queue<long>(sortOrderUpdates.Select(update => update.Id));
+                    var shown = shownIds.ToHashSet();
+                    sortOrderUpdates = DatabaseService.GetAllNotes()
+                        .Select((note, index) => (shown.Contains(note.Id) ? shownIds.Dequeue() : note.Id, index))
+                        .ToList();
                     DatabaseService.UpdateNotesSortOrder(sortOrderUpdates);
                 }
                 catch (Exception ex)

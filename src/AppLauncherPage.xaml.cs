@@ -41,7 +41,8 @@ namespace MelnoRa.Views
             if (appLauncherModel.Items.Count == 0)
             {
                 await appLauncherModel.LoadItemsAsync();
-                foreach (var item in appLauncherModel.Items)
+                // A copy, so adding or deleting an app while an icon loads does not break the loop.
+                foreach (var item in appLauncherModel.Items.ToList())
                 {
                     // Icons are handled one at a time, in list order.
                     await EnsureAppLauncherIconAsync(item);

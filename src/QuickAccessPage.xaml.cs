@@ -30,7 +30,8 @@ public sealed partial class QuickAccessPage : Microsoft.UI.Xaml.Controls.Page
         {
             await quickAccessModel.LoadItemsAsync();
 
-            foreach (QuickAccessItem item in quickAccessModel.Items)
+            // A copy, so adding or deleting a folder while an icon loads does not break the loop.
+            foreach (QuickAccessItem item in quickAccessModel.Items.ToList())
             {
                 await EnsureQuickAccessIconAsync(item);
             }
