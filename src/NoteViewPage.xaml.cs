@@ -108,8 +108,6 @@ public sealed partial class NoteViewPage : Page, INotifyPropertyChanged
         if (!HasAttachments)
             return;
 
-        bool willHaveText = _hasText;
-
         int attachmentCount = noteModel.Attachments.Count;
         int itemsPerRow = 2;
         // Two images are counted per row. For example, 5 attachments give ceil(5 / 2.0) = 3 rows
@@ -122,7 +120,7 @@ public sealed partial class NoteViewPage : Page, INotifyPropertyChanged
         double textAreaHeight;
         int bestRows;
 
-        if (!willHaveText)
+        if (!_hasText)
         {
             if (!HasAttachments)
             {
@@ -256,7 +254,7 @@ public sealed partial class NoteViewPage : Page, INotifyPropertyChanged
         if (rows == 1)
         {
             // 1行: 行高110
-            return 110.0;
+            return ImageRowHeight;
         }
         else if (rows == 2)
         {
